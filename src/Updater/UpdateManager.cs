@@ -490,6 +490,9 @@ namespace BelsaLio.Updater
                 Thread.Sleep(700);
             }
 
+            // The last poll can come before the final block, so the finished figure is shown too.
+            UpdateProgressLogger.Instance.LogProgress(UpdateProgressState.SpecificDevicePercent, bootloaderWrapper_.GetWritePercentComplete());
+
             // this newly created thread is now complete
 
             if (false == isFlashSuccess_)

@@ -1,21 +1,6 @@
 namespace BelsaLio.Utilities
 {
 	/// <summary>
-	/// Lists the ZalreviaDevices supported at time of writing
-	/// </summary>
-	public enum ZalreviaDevice
-	{
-		/// <summary>
-		/// BelsaLio supported devices:
-		/// </summary>
-		DensiCHEK,
-		/// <summary>
-		/// Unknown is the fallback returned by getDeviceFromProductID for any unmatched ID.
-		/// </summary>
-		Unknown
-	}
-
-	/// <summary>
 	/// Device Utilities
 	/// </summary>
 	public class ZalreviaDeviceUtilities

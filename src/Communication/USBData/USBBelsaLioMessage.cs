@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace BelsaLio.Communication.USBData
 {
-    public enum BelsaLioMessageType { Connected = 0, DeviceName, Prompt, FWVerRequest, FWVerResponse, ResetRequest, MassStorageRequest, Undefined = 0xff };
+    public enum BelsaLioMessageType { Connected = 0, DeviceName, Prompt, FWVerRequest, FWVerResponse, ResetRequest, MassStorageRequest, Undefined = 0xff, BootLoaderReset = ResetRequest, MassStorageReset = MassStorageRequest };
 
     /// <summary>
     /// The first byte is the message type; each later byte becomes one char of the payload.
