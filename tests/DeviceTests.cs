@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BelsaLio;
+using BelsaLio.Updater;
+using Xunit;
+
+namespace ZalreviaFirmwareLoader.Tests
+{
+    /// <summary>
+    /// Runs in this process with a stand-in DensiCHEK attached.
+    /// </summary>
+    public class DeviceTests : IDisposable
+    {
+        private readonly Workspace workspace_ = new Workspace();
+
+        public DeviceTests()
+        {
+            Environment.SetEnvironmentVariable("DENSICHEK_STANDIN_DIR", Path.Combine(workspace_.Folder, "devices"));
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("DENSICHEK_STANDIN", null);
+        }
+
+        [Fact]
+        public void TheDeviceMessagesReachTheApplicationLog()
+        {
+            Environment.SetEnvironmentVariable("DENSICHEK_STANDIN", "DC0042");
+            string currentDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = workspace_.Folder;
+            MainController.Instance.initialize();
+            try
+            {
+                MainController.Instance.connectToDevice(0x1000, "DC0042");
+                WaitForLogLine("APP: BelsaLio DML Prompt: DML>");
+                Assert.Contains("APP: BelsaLio Device Name: DensiCHEK DC0042", ApplicationLog());
+
+                MainController.Instance.requestDeviceFWVersion();
+                WaitForLogLine("APP: BelsaLio FW Version: 1.2.0.7");
+
+                MainController.Instance.disconnectActiveDevice();
+                WaitForLogLine("USB Conn Mgr -> In Disconnected State...");
+            }
+            finally
+            {
+                MainController.Instance.shutdown();
+                Environment.CurrentDirectory = currentDirectory;
+            }
+        }
+
+        [Fact]
+        public void TheBootloaderWrapperFailsWithoutADeviceOrAnAnswer()
+        {
+            BootloaderCommWrapper wrapper = new BootloaderCommWrapper();
+            Assert.False(wrapper.ConnectToDevice(0x2E92, 0));
+            Assert.Equal(string.Empty, wrapper.GetBootloaderFWVersion());
+
+            // A device in mass storage mode answers no bootloader request.
+            Environment.SetEnvironmentVariable("DENSICHEK_STANDIN", "DC0043:massstorage");
+            Assert.True(wrapper.ConnectToDevice(0x2E92, 0x1001));
+            Assert.Equal(string.Empty, wrapper.GetBootloaderFWVersion());
+            Assert.False(wrapper.EraseFlash());
+            Assert.False(wrapper.WriteFile(Path.Combine(workspace_.Folder, "base.bin")));
+            wrapper.DisconnectFromDevice();
+        }
+
+        private string ApplicationLog()
+        {
+            return string.Concat(Directory.GetFiles(Path.Combine(workspace_.Folder, "logs"), "ApplicationLog_*").Select(File.ReadAllText));
+        }
+
+        private void WaitForLogLine(string line)
+        {
+            for (int tries = 0; tries < 100 && !ApplicationLog().Contains(line); tries++)
+            {
+                Thread.Sleep(100);
+            }
+
+            Assert.Contains(line, ApplicationLog());
+        }
+    }
+}
