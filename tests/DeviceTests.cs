@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using BelsaLio;
 using BelsaLio.Updater;
+using BelsaLio.Utilities;
 using Xunit;
 
 namespace ZalreviaFirmwareLoader.Tests
@@ -47,6 +48,8 @@ namespace ZalreviaFirmwareLoader.Tests
             finally
             {
                 MainController.Instance.shutdown();
+                // Its log path is relative to the folder left here; later tests log nowhere.
+                DebugLog.Instance.InstallLogManager(null);
                 Environment.CurrentDirectory = currentDirectory;
             }
         }
