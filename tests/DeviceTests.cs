@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using BelsaLio;
+using BelsaLio.Communication;
+using BelsaLio.HIDDriver;
 using BelsaLio.Updater;
 using BelsaLio.Utilities;
 using Xunit;
@@ -55,6 +58,30 @@ namespace ZalreviaFirmwareLoader.Tests
         }
 
         [Fact]
+        public void TheAvailableDevicesCanBeReadWhileTheListChanges()
+        {
+            Environment.SetEnvironmentVariable("DENSICHEK_STANDIN", "DC0046");
+            USBConnectionManager manager = new USBConnectionManager();
+            int changes = 0;
+            manager.OnAvailableConnectionsChanged += sender => changes++;
+            manager.initializeAndStart();
+            try
+            {
+                WaitUntil(() => 1 == changes);
+                IEnumerator<HidDevice> devices = manager.AvailableDevices.GetEnumerator();
+                Assert.True(devices.MoveNext());
+
+                Environment.SetEnvironmentVariable("DENSICHEK_STANDIN", "DC0046,DC0047");
+                WaitUntil(() => 2 == changes);
+                Assert.False(devices.MoveNext());
+            }
+            finally
+            {
+                manager.terminate();
+            }
+        }
+
+        [Fact]
         public void TheBootloaderWrapperFailsWithoutADeviceOrAnAnswer()
         {
             BootloaderCommWrapper wrapper = new BootloaderCommWrapper();
@@ -77,12 +104,16 @@ namespace ZalreviaFirmwareLoader.Tests
 
         private void WaitForLogLine(string line)
         {
-            for (int tries = 0; tries < 100 && !ApplicationLog().Contains(line); tries++)
+            WaitUntil(() => ApplicationLog().Contains(line));
+            Assert.Contains(line, ApplicationLog());
+        }
+
+        private static void WaitUntil(Func<bool> condition)
+        {
+            for (int tries = 0; tries < 100 && !condition(); tries++)
             {
                 Thread.Sleep(100);
             }
-
-            Assert.Contains(line, ApplicationLog());
         }
     }
 }

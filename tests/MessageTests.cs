@@ -118,6 +118,8 @@ namespace ZalreviaFirmwareLoader.Tests
             manager.OnTerminalMessagesReceived += (sender, list) => terminalReceived.AddRange(list);
             manager.OnBelsaLioMessagesReceived += (sender, list) => belsaLioReceived.AddRange(list);
             manager.initializeAndStart();
+            // A device that cannot be opened leaves the manager waiting for the next one.
+            manager.DataDevice = new FakeDevice { CanOpen = false };
             manager.DataDevice = device;
             for (int tries = 0; tries < 100 && (0 == belsaLioReceived.Count || 0 == terminalReceived.Count); tries++)
             {
@@ -140,6 +142,7 @@ namespace ZalreviaFirmwareLoader.Tests
         private class FakeDevice : HidDevice
         {
             public readonly BlockingCollection<byte[]> Reports = new BlockingCollection<byte[]>();
+            public bool CanOpen = true;
 
             public override int VendorID { get { return 0x2E92; } }
             public override int ProductID { get { return 0x1000; } }
@@ -148,8 +151,8 @@ namespace ZalreviaFirmwareLoader.Tests
 
             public override bool TryOpen(out HidStream stream)
             {
-                stream = new FakeStream(Reports);
-                return true;
+                stream = CanOpen ? new FakeStream(Reports) : null;
+                return CanOpen;
             }
         }
 

@@ -100,13 +100,15 @@ namespace ZalreviaFirmwareLoader.Tests
             Assert.Equal(workspace_.BaseData, File.ReadAllBytes(Path.Combine(workspace_.DeviceFolder("DC0001"), "flash.bin")));
         }
 
-        [Fact]
-        public void ThePuckFileIsCopiedOntoTheDeviceFileSystemAfterTheBaseUpdate()
+        [Theory]
+        [InlineData("DC0001")]
+        [InlineData("DC0001:bootloader")]
+        public void ThePuckFileIsCopiedOntoTheDeviceFileSystemAfterTheBaseUpdate(string devices)
         {
             string package = workspace_.Package("DCE_1.2.0.7.zip", string.Format(Workspace.Manifest, Workspace.BaseFile + Workspace.PuckFile), "base.bin", "puck.bin");
             string output;
 
-            Assert.Equal(0, workspace_.Run("DC0001", out output, package));
+            Assert.Equal(0, workspace_.Run(devices, out output, package));
             Assert.Contains("Device updated successfully.", output);
             Assert.Contains("Waiting for the device file system to become available.", output);
             Assert.Contains("Copying puck update file to the device file system.", output);

@@ -29,10 +29,10 @@ namespace BelsaLio.Communication
         public string LastDeviceSerialNumber { get { return lastDeviceSerialNumber_; } set { lastDeviceSerialNumber_ = value; } }
         public HidDevice ConnectedDevice { get { return connectedDevice_;  } }
         /// <summary>
-        /// Enumerates the live list that the worker thread changes. A caller iterating while a
-        /// refresh runs can see the list change under it.
+        /// A copy of the list, taken under its lock, so a refresh on the worker thread does not
+        /// change it while a caller iterates.
         /// </summary>
-        public IEnumerable<HidDevice> AvailableDevices { get { return availableDeviceList_.Select(dev => dev.First); } }
+        public IEnumerable<HidDevice> AvailableDevices { get { lock (availableDeviceList_) { return availableDeviceList_.Select(dev => dev.First).ToList(); } } }
         
         // Events
         public event EmptyEventHandler OnConnectionEstablished;
@@ -224,7 +224,7 @@ namespace BelsaLio.Communication
                 }
                 else // otherwise, add to list
                 {
-                    availableDeviceList_.Add(new Pair<HidDevice, bool>(device, true));
+                    lock (availableDeviceList_) { availableDeviceList_.Add(new Pair<HidDevice, bool>(device, true)); }
                     hasChanged = true;
                 }
             }
@@ -237,7 +237,7 @@ namespace BelsaLio.Communication
             {
                 hasChanged = true;
                 // remove all lost items from list
-                availableDeviceList_.RemoveAll(d => d.Second == false); 
+                lock (availableDeviceList_) { availableDeviceList_.RemoveAll(d => d.Second == false); }
             }
             
             if (hasChanged)

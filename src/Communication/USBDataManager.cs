@@ -48,22 +48,25 @@ namespace BelsaLio.Communication
         public HidDevice DataDevice
         {
             get { return dataDevice_; }
-            // Opening and clearing the stream are both done here. Setting null only stops the
-            // worker loops at their next check; readStream_ stays as it was.
-            set { dataDevice_ = value; 
+            // Opening and closing the stream are both done here. Setting null closes the stream
+            // and stops the worker loops at their next check.
+            set { closeStream(); dataDevice_ = value; 
                 if (null == dataDevice_)
                 {
                     isDataDeviceConnected_ = false;
                 }
                 else
                 {
-                    isDataDeviceConnected_ = true;
-                    // Reads and writes go through this one stream.
-                    dataDevice_.TryOpen(out readStream_);
-                    // The short timeout keeps the receive loop from blocking, so it can notice
-                    // shouldStop_. A timed-out read throws and is swallowed in
-                    // receiveReportFromUsb.
-                    readStream_.ReadTimeout = 5;
+                    // Reads and writes go through this one stream. A device that cannot be opened
+                    // leaves the worker loops waiting.
+                    isDataDeviceConnected_ = dataDevice_.TryOpen(out readStream_);
+                    if (isDataDeviceConnected_)
+                    {
+                        // The short timeout keeps the receive loop from blocking, so it can notice
+                        // shouldStop_. A timed-out read throws and is swallowed in
+                        // receiveReportFromUsb.
+                        readStream_.ReadTimeout = 5;
+                    }
                 } 
             }
         }
@@ -108,6 +111,15 @@ namespace BelsaLio.Communication
         public void terminate()
         {
             this.shouldStop_ = true;
+            closeStream();
+        }
+
+        private void closeStream()
+        {
+            if (null != readStream_)
+            {
+                readStream_.Close();
+            }
         }
 
         // build report

@@ -155,8 +155,8 @@ namespace BelsaLio.Updater
                     return UpdateErrorCode.NoDevicesToUpdate;
                 }
 
-                // Deferred LINQ query over availableDevices_; it is re-evaluated on each
-                // enumeration, so a later list change replaces what it returns.
+                // Deferred LINQ query over the list that availableDevices_ holds now; a later list
+                // change arrives as a new list and does not change what it returns.
                 relevantDevicesToUpdate_ = availableDevices_.Where(ad => ad.ProductID == relevantProductID);
                 int countRelevantDevs = relevantDevicesToUpdate_.Count();
                 int countBootDevs = availableDevices_.Where(ad => ad.ProductID == relevantDeviceBootloaderProductID_).Count();
@@ -304,6 +304,12 @@ namespace BelsaLio.Updater
                     // and we can only do one at at time, 
                     // so give this a moment before continuing
                     Thread.Sleep(3000);
+
+                    // A device that was in bootloader mode now runs normally, so it is listed anew.
+                    if (relevantBootloaderExists_)
+                    {
+                        allDevices = availableDevices_.Where(ad => ad.ProductID == ZalreviaDeviceUtilities.getDeviceProductID(manifest_.DeviceType)).ToList();
+                    }
                 }
             }
 
@@ -477,8 +483,6 @@ namespace BelsaLio.Updater
             //We have to use a thread for the actual flash operation since it will mess with the run-loop to the UI
             SpawnFlashThread(updateFileName);
 
-            // isFlashComplete_ is cleared inside the worker, not before Start, so if the previous
-            // run left it true this loop can exit before the new write starts.
             while (false == isFlashComplete_)
             {
                 int percentComplete = bootloaderWrapper_.GetWritePercentComplete();
@@ -610,9 +614,10 @@ namespace BelsaLio.Updater
         private void SpawnFlashThread(string updateFileName)
         {
             flashFileName_ = updateFileName;
-            // Cleared before the thread starts so a stale success from an earlier device is never
+            // Cleared before the thread starts so a stale result from an earlier device is never
             // read.
             isFlashSuccess_ = false;
+            isFlashComplete_ = false;
 
             Thread newThread = new Thread(new ThreadStart(flashRunLoop));
             newThread.Start();
@@ -621,7 +626,6 @@ namespace BelsaLio.Updater
         //--------------------------------------------------------------------------------------
         private void flashRunLoop()
         {
-            isFlashComplete_ = false;
             // The wrapper's own result is the only success signal; an exception here would leave
             // isFlashComplete_ false and the polling loop waiting forever.
             isFlashSuccess_ = bootloaderWrapper_.WriteFile(flashFileName_);

@@ -85,8 +85,8 @@ namespace BelsaLio.Updater
                     fileListIsValid &= file.IsValid;
                 }
 
-                // Uses HasDeviceType, so a manifest whose type is Unknown can still pass as valid.
-                return  (HasDeviceType && fileListIsValid);
+                // Uses HasValidDeviceType, so a manifest whose type is Unknown is not valid.
+                return  (HasValidDeviceType && fileListIsValid);
             }
         }
     }
