@@ -38,7 +38,7 @@ namespace ZalreviaFirmwareLoader.Tests
             MainController.Instance.initialize();
             try
             {
-                MainController.Instance.connectToDevice(0x1000, "DC0042");
+                MainController.Instance.connectToDevice(ZalreviaDeviceUtilities.DENSICHEK_PRODUCT_ID, "DC0042");
                 WaitForLogLine("APP: BelsaLio DML Prompt: DML>");
                 Assert.Contains("APP: BelsaLio Device Name: DensiCHEK DC0042", ApplicationLog());
 
@@ -85,12 +85,12 @@ namespace ZalreviaFirmwareLoader.Tests
         public void TheBootloaderWrapperFailsWithoutADeviceOrAnAnswer()
         {
             BootloaderCommWrapper wrapper = new BootloaderCommWrapper();
-            Assert.False(wrapper.ConnectToDevice(0x2E92, 0));
+            Assert.False(wrapper.ConnectToDevice(ZalreviaDeviceUtilities.EVDATIX_DEVICE_VENDOR_ID, ZalreviaDeviceUtilities.DENSICHEK_BOOTLOADER_PRODUCT_ID));
             Assert.Equal(string.Empty, wrapper.GetBootloaderFWVersion());
 
             // A device in mass storage mode answers no bootloader request.
             Environment.SetEnvironmentVariable("DENSICHEK_STANDIN", "DC0043:massstorage");
-            Assert.True(wrapper.ConnectToDevice(0x2E92, 0x1001));
+            Assert.True(wrapper.ConnectToDevice(ZalreviaDeviceUtilities.EVDATIX_DEVICE_VENDOR_ID, ZalreviaDeviceUtilities.DENSICHEK_MASS_STORAGE_PRODUCT_ID));
             Assert.Equal(string.Empty, wrapper.GetBootloaderFWVersion());
             Assert.False(wrapper.EraseFlash());
             Assert.False(wrapper.WriteFile(Path.Combine(workspace_.Folder, "base.bin")));

@@ -6,6 +6,7 @@ using System.Threading;
 using BelsaLio.Communication;
 using BelsaLio.Communication.USBData;
 using BelsaLio.HIDDriver;
+using BelsaLio.Utilities;
 using Xunit;
 
 namespace ZalreviaFirmwareLoader.Tests
@@ -144,8 +145,8 @@ namespace ZalreviaFirmwareLoader.Tests
             public readonly BlockingCollection<byte[]> Reports = new BlockingCollection<byte[]>();
             public bool CanOpen = true;
 
-            public override int VendorID { get { return 0x2E92; } }
-            public override int ProductID { get { return 0x1000; } }
+            public override int VendorID { get { return ZalreviaDeviceUtilities.EVDATIX_DEVICE_VENDOR_ID; } }
+            public override int ProductID { get { return ZalreviaDeviceUtilities.DENSICHEK_PRODUCT_ID; } }
             public override int ProductVersion { get { return 1; } }
             public override string SerialNumber { get { return "FAKE"; } }
 

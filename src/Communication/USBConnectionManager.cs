@@ -206,7 +206,7 @@ namespace BelsaLio.Communication
             // look for and build device list
             HidDeviceLoader hidDeviceLoader = new HidDeviceLoader();
             // Enumerates only devices with this vendor ID. The other filters are left null.
-            IEnumerable<HidDevice> deviceList = hidDeviceLoader.GetDevices(0x2e92, null, null, null);
+            IEnumerable<HidDevice> deviceList = hidDeviceLoader.GetDevices(ZalreviaDeviceUtilities.EVDATIX_DEVICE_VENDOR_ID, null, null, null);
 
             bool hasChanged = false;
 

@@ -537,7 +537,7 @@ namespace BelsaLio.Updater
             {
                 // Bootloader is opened by vendor and product ID alone; the first matching device
                 // is used.
-                bool connectResult = bootloaderWrapper_.ConnectToDevice(11922,
+                bool connectResult = bootloaderWrapper_.ConnectToDevice(ZalreviaDeviceUtilities.EVDATIX_DEVICE_VENDOR_ID,
                         relevantDeviceBootloaderProductID_);
 
                 if (connectResult)
