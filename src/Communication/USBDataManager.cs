@@ -277,7 +277,7 @@ namespace BelsaLio.Communication
         /// </summary>
         private void routeReceivedMessages(List<USBServiceMfgMessage> messageList)
         {
-            List<USBBelsaLioMessage> etList = new List<USBBelsaLioMessage>();
+            List<USBBelsaLioMessage> belsaLioList = new List<USBBelsaLioMessage>();
             List<USBTerminalMessage> tList = new List<USBTerminalMessage>();
 
             foreach (USBServiceMfgMessage receivedReport in messageList)
@@ -286,11 +286,11 @@ namespace BelsaLio.Communication
                 {
                     case UsbServiceMfgMessageType.BelsaLio:
 
-                        USBBelsaLioMessage etMessage = new USBBelsaLioMessage();
-                        etMessage.loadMessageFromBytes(receivedReport.MessageData);
-                        if (etMessage.IsValidMessage)
+                        USBBelsaLioMessage belsaLioMessage = new USBBelsaLioMessage();
+                        belsaLioMessage.loadMessageFromBytes(receivedReport.MessageData);
+                        if (belsaLioMessage.IsValidMessage)
                         {
-                            etList.Add(etMessage);
+                            belsaLioList.Add(belsaLioMessage);
                         }
                         else
                         {
@@ -321,14 +321,14 @@ namespace BelsaLio.Communication
                 }
             }
 
-            if (etList.Count() > 0)
+            if (belsaLioList.Count() > 0)
             {
                 // With no subscriber, the batch is discarded and is not counted.
                 if (null != this.OnBelsaLioMessagesReceived)
                 {
                     // Handlers run on the routing thread.
-                    this.OnBelsaLioMessagesReceived(this,  etList);
-                    routedBelsaLioMessages_ += etList.Count();
+                    this.OnBelsaLioMessagesReceived(this,  belsaLioList);
+                    routedBelsaLioMessages_ += belsaLioList.Count();
                 }
             }
 

@@ -269,14 +269,14 @@ namespace BelsaLio.Updater
 
             // Compares by value, since string != is overloaded in C#; an absent file gives an
             // empty name.
-            bool hasDenseChekUpdate = (string.Empty != baseFileName);
+            bool hasDensiCHEKUpdate = (string.Empty != baseFileName);
             bool hasPuckUpdate = (string.Empty != puckFileName);
 
             // Example: base and puck files present gives 2; only one gives 1; neither gives 0.
-            int numConfigsToDo = ((hasDenseChekUpdate && hasPuckUpdate) ? 2 : ((hasDenseChekUpdate || hasPuckUpdate) ? 1 : 0));
+            int numConfigsToDo = ((hasDensiCHEKUpdate && hasPuckUpdate) ? 2 : ((hasDensiCHEKUpdate || hasPuckUpdate) ? 1 : 0));
 
             UpdateProgressLogger.Instance.LogProgress(UpdateProgressState.DetermineNumberOfConfigurations, numConfigsToDo);
-            UpdateProgressLogger.Instance.LogProgress(UpdateProgressState.UpdateSpecificDevice, string.Format("{0}: Has Base Station Update = {1}", relevantDeviceName_, hasDenseChekUpdate ? "TRUE" : "FALSE"));
+            UpdateProgressLogger.Instance.LogProgress(UpdateProgressState.UpdateSpecificDevice, string.Format("{0}: Has Base Station Update = {1}", relevantDeviceName_, hasDensiCHEKUpdate ? "TRUE" : "FALSE"));
             UpdateProgressLogger.Instance.LogProgress(UpdateProgressState.UpdateSpecificDevice, string.Format("{0}: Has Smart Puck Update = {1}", relevantDeviceName_, hasPuckUpdate ? "TRUE" : "FALSE"));
 
             // Snapshot so both steps work on the same devices even if the USB list changes between
@@ -284,7 +284,7 @@ namespace BelsaLio.Updater
             List<HidDevice> allDevices = relevantDevicesToUpdate_.ToList<HidDevice>();
             UpdateErrorCode result = UpdateErrorCode.Undefined;
 
-            if (hasDenseChekUpdate)
+            if (hasDensiCHEKUpdate)
             {
                 UpdateProgressLogger.Instance.LogProgress(UpdateProgressState.UpdateSpecificDevice, string.Format("{0}: Starting Base Station Update...", relevantDeviceName_));
 
@@ -337,10 +337,10 @@ namespace BelsaLio.Updater
         {
             // Starting at -1 adds one extra pass for a device already in bootloader mode, which
             // needs no connect or reset before flashing.
-            int lo = isBootloaderToUpdate ? -1 : 0;
+            int firstIndex = isBootloaderToUpdate ? -1 : 0;
             bootloaderWrapper_ = new BootloaderCommWrapper();
 
-            for (int index = lo; index < deviceList.Count; ++index)
+            for (int index = firstIndex; index < deviceList.Count; ++index)
             {
                 if (-1 == index)
                 {

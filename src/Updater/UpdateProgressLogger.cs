@@ -437,7 +437,7 @@ namespace BelsaLio.Updater
             // Day 5 of month 3 at 14:07:09 yields "ZalveVexLog_05Mar", the four-digit year, then
             // "_140709.txt". The name only changes once per second, so processes started within
             // the same second append to one file.
-            string fleName = string.Format(@".\logs\ZalveVexLog_{0:d2}{1}{2:d4}_{3:d2}{4:d2}{5:d2}.txt",
+            string fileName = string.Format(@".\logs\ZalveVexLog_{0:d2}{1}{2:d4}_{3:d2}{4:d2}{5:d2}.txt",
                 dt.Day,
                 translateMonthToText(dt.Month),
                 dt.Year,
@@ -445,7 +445,7 @@ namespace BelsaLio.Updater
                 dt.Minute,
                 dt.Second);
 
-            logFile_ = new FileInfo(fleName);
+            logFile_ = new FileInfo(fileName);
         }
 
         /// <summary>
