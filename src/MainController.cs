@@ -210,10 +210,6 @@ namespace BelsaLio
 			// The data manager and the update manager are given the same device here, and the
 			// terminated handler clears both.
 			updateMgr_.ConnectedDeviceChanged(usbConnMgr_.ConnectedDevice);
-
-			int productID = usbConnMgr_.LastDeviceProductID;
-			ZalreviaDevice device = ZalreviaDeviceUtilities.getDeviceFromProductID(productID);
-			string deviceName = ((productID == ZalreviaDeviceUtilities.getBootloaderProductID(device))) ? ZalreviaDeviceUtilities.getBootloaderName(device) : ZalreviaDeviceUtilities.getDeviceText(device);
 		}
 
 		/// <summary>

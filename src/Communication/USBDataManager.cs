@@ -375,8 +375,7 @@ namespace BelsaLio.Communication
                         report.ReportLength = reportLength;
                         for (int byteIndex = 0; byteIndex < report.ReportLength; byteIndex++)
                         {
-                            byte b = rawData[byteIndex + MIN_RAW_REPORT_DATA_LENGTH];
-                            report.ReportData.Add(b);
+                            report.ReportData.Add(rawData[byteIndex + MIN_RAW_REPORT_DATA_LENGTH]);
                         }
                     }
                     else

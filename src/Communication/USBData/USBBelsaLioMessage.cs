@@ -85,8 +85,7 @@ namespace BelsaLio.Communication.USBData
         {
             if (BelsaLioMessageType.FWVerResponse == this.MessageType && this.MessagePayload.Count >= 4)
             {
-                Version version = new Version((int)this.MessagePayload[0], (int)this.MessagePayload[1], (int)this.MessagePayload[2], (int)this.MessagePayload[3]);
-                return version;
+                return new Version(this.MessagePayload[0], this.MessagePayload[1], this.MessagePayload[2], this.MessagePayload[3]);
             }
             else
             {

@@ -81,8 +81,7 @@ namespace BelsaLio.Communication.USBData
 
             foreach (char ch in message.MessagePayload)
             {
-                byte b = (byte)ch;
-                this.MessageData.Add(b);
+                this.MessageData.Add((byte)ch);
             }
 
             this.MessageType = UsbServiceMfgMessageType.Terminal;
@@ -100,8 +99,7 @@ namespace BelsaLio.Communication.USBData
 
             foreach (char ch in message.MessagePayload)
             {
-                byte b = (byte)ch;
-                this.MessageData.Add(b);
+                this.MessageData.Add((byte)ch);
             }
 
             this.MessageType = UsbServiceMfgMessageType.BelsaLio;

@@ -33,8 +33,8 @@ namespace BelsaLio.Communication.USBData
             if (byteList.Count >= 3)
             {
                 this.IsDMLMessage = (byteList[0] == 0x01);
-                this.MessageNumber = (UInt32)byteList[1];
-                this.TotalMessages = (UInt32)byteList[2];
+                this.MessageNumber = byteList[1];
+                this.TotalMessages = byteList[2];
                 this.IsValidMessage = true;
 
                 for(int byteNdx = 3; byteNdx < byteList.Count; byteNdx++)
